@@ -5,7 +5,6 @@ using Unity.Entities;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Valve.VR;
-using VRisingVR.Patches;
 using Rect = UnityEngine.Rect;
 
 namespace VRisingVR;
@@ -269,10 +268,10 @@ internal sealed class DeskWindow
         return drawn;
     }
 
-    /// <summary>Remembers the pitch of the overhead bars' board while the HUD is anchored to the board height.</summary>
+    /// <summary>Remembers the pitch of the overhead bars' board while the HUD is anchored toward the character's feet.</summary>
     public void NoteBoard(HudAnchor anchor)
     {
-        if (anchor.Valid && Settings.HudAnchorMode.Value == HudAnchorMode.BoardHeight)
+        if (anchor.Valid && Settings.HudAnchorMode.Value == HudAnchorMode.Feet)
         {
             // The pitch below level is taken from the downward part of the board direction, plus
             // the configured HUD pitch offset.

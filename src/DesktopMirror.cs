@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.UI;
-using VRisingVR.Patches;
 using Valve.VR;
 
 namespace VRisingVR;

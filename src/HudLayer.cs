@@ -32,7 +32,7 @@ internal sealed class HudLayer
     private const int AtlasWidth = 1024;
     private const int AtlasHeight = 1024;
 
-    private readonly OverlayPanel _panel = new OverlayPanel("vrisingvr.hud", "V Rising HUD", aboveFacingEdge: false, renderQueue: 1);
+    private readonly OverlayPanel _panel = new OverlayPanel("vrisingvr.hud", "V Rising HUD", opaque: false, sortOrder: 1);
 
     private GameObject _cameraObject;
     private Camera _camera;
@@ -79,7 +79,7 @@ internal sealed class HudLayer
         // mode is asked for.
         _overheadMode = _overheadFailed || source == null ? OverheadHudMode.Keep : mode;
         _overheadSource = source;
-        if (_overheadMode == OverheadHudMode.Atlas) EnsureOverheadResources();
+        if (_overheadMode == OverheadHudMode.CutBars) EnsureOverheadResources();
     }
 
     public void RequestPlacement()
@@ -299,7 +299,7 @@ internal sealed class HudLayer
             return;
         }
 
-        bool useAtlas = mode == OverheadHudMode.Atlas
+        bool useAtlas = mode == OverheadHudMode.CutBars
             && _overheadCamera != null
             && _blank != null && _blank.IsCreated()
             && _atlas != null && _atlas.IsCreated()

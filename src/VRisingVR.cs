@@ -7,7 +7,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using ProjectM;
-using ProjectM.Scripting;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
