@@ -17,7 +17,7 @@ var pluginDir = Path.Combine(root, "plugins", "VRisingVR");
 Paths.BepInExRootPath = root;
 Directory.CreateDirectory(Paths.ConfigPath);
 Native.Load(pluginDir);
-Headset.SetPresent(!args.Contains("--no-headset"));
+if (Native.HaveSteamVR) Headset.SetPresent(!args.Contains("--no-headset"));
 int api = Array.IndexOf(args, "--graphics-api");
 if (api >= 0) Engine.GraphicsApi = Enum.Parse<GraphicsDeviceType>(args[api + 1], true);
 Game.BuildMenu();
@@ -73,13 +73,18 @@ static void Run(int frames)
     for (int i = 0; i < frames && !Engine.HasQuit; i++)
     {
         // The compositor's clock follows the game's simulated time.
-        Headset.SetClock(Time.unscaledTime);
+        if (Native.HaveSteamVR) Headset.SetClock(Time.unscaledTime);
         Engine.Frame();
     }
 }
 
 static void Status()
 {
+    if (!Native.HaveSteamVR)
+    {
+        Console.WriteLine("SteamVR: openvr_api.dll is not in the plug-in's folder");
+        return;
+    }
     var vr = Headset.State;
     Console.WriteLine($"SteamVR: {(vr.Initialized ? "running" : "not running")}, submits left {vr.LeftSubmits} right {vr.RightSubmits}, " +
                       $"presents {vr.Presents}, dropped {vr.Dropped}, submit errors {vr.SubmitErrors}, shutdowns {vr.Shutdowns}");

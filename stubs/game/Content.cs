@@ -83,8 +83,8 @@ public static class Game
 
     public static void LoadWorld()
     {
-        if (Client != null) return;
         if (Camera == null) BuildMenu();
+        else if (Client != null) UnloadWorld();   // loading again starts a fresh world
         SceneManager.HostUnload(MenuScene);
         SceneManager.HostLoad(WorldScene);
         Client = new World(ClientWorld);
@@ -227,8 +227,8 @@ public static class Game
             CharacterHUDEntryType.Player => new Color(0.3f, 0.55f, 0.95f, 1f),
             _ => new Color(0.85f, 0.15f, 0.1f, 1f),
         });
-        Label("Name", content, new Vector2(0f, 28f), new Vector2(300f, 28f), 20f, name);
-        Label("Level", content, new Vector2(-172f, 0f), new Vector2(36f, 22f), 18f, level.ToString());
+        Label("Name", content, new Vector2(0f, 28f), new Vector2(300f, 28f), 20f, TextAlignmentOptions.Center, name);
+        Label("Level", content, new Vector2(-172f, 0f), new Vector2(36f, 22f), 18f, TextAlignmentOptions.Right, level.ToString());
         if (cast >= 0f)
         {
             var castNode = Node("CastBar", content, new Vector2(0f, -22f), new Vector2(200f, 10f));
@@ -260,10 +260,12 @@ public static class Game
         return image;
     }
 
-    private static void Label(string name, Transform parent, Vector2 position, Vector2 size, float fontSize, string content)
+    private static void Label(string name, Transform parent, Vector2 position, Vector2 size, float fontSize,
+                              TextAlignmentOptions alignment, string content)
     {
         var text = Node(name, parent, position, size).gameObject.AddComponent<TextMeshProUGUI>();
         text.fontSize = fontSize;
+        text.alignment = alignment;
         text.color = Color.white;
         text.raycastTarget = false;
         text.text = content;

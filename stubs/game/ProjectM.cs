@@ -84,9 +84,3 @@ namespace ProjectM
         public float HealthBarHeight;      // metres above the Translation where the bar is anchored
     }
 }
-
-// src imports this namespace without using anything from it.
-namespace ProjectM.Scripting
-{
-    public struct ServerGameManager { }
-}

@@ -16,7 +16,8 @@ public static class Native
 
     // Loads dir/openvr_api.dll and dir/user32.dll by full path (the same files, hence the same state,
     // as the plug-in's) and routes this assembly's imports to them. Call it once, before any other
-    // Host.Headset or Host.Desktop member, with the folder the plug-in loads them from.
+    // Host.Headset or Host.Desktop member, with the folder the plug-in loads them from. Without
+    // openvr_api.dll there (the player moved it away) there is no SteamVR to drive.
     public static void Load(string dir)
     {
         dir = Path.GetFullPath(dir);
@@ -25,11 +26,13 @@ public static class Native
             if (s_dir == dir) return;
             throw new InvalidOperationException($"Native stand-ins already loaded from {s_dir}.");
         }
-        s_openvr = NativeLibrary.Load(Path.Combine(dir, "openvr_api.dll"));
+        HaveSteamVR = NativeLibrary.TryLoad(Path.Combine(dir, "openvr_api.dll"), out s_openvr);
         s_user32 = NativeLibrary.Load(Path.Combine(dir, "user32.dll"));
         NativeLibrary.SetDllImportResolver(typeof(Native).Assembly, Resolve);
         s_dir = dir;
     }
+
+    public static bool HaveSteamVR { get; private set; }
 
     private static IntPtr Resolve(string name, Assembly assembly, DllImportSearchPath? path) =>
         name == "openvr_api" ? s_openvr : name == "user32" ? s_user32 : IntPtr.Zero;

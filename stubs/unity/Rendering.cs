@@ -200,9 +200,9 @@ namespace UnityEngine.Rendering
         {
             if (target.Pixels == null) return;
             Color32 c = color;
-            for (int y = Math.Max(0, y0); y < Math.Min(target.height, y0 + h); y++)
-                for (int x = Math.Max(0, x0); x < Math.Min(target.width, x0 + w); x++)
-                    target.Pixels[y * target.width + x] = c;
+            int left = Math.Max(0, x0), right = Math.Min(target.width, x0 + w);
+            for (int y = Math.Max(0, y0); y < Math.Min(target.height, y0 + h) && right > left; y++)
+                target.Pixels.AsSpan(y * target.width + left, right - left).Fill(c);
         }
     }
 }

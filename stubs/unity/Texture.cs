@@ -47,16 +47,13 @@ public class Texture : Object
     internal static void Copy(Color32[] src, int srcW, int srcH, int srcX, int srcY, int w, int h,
         Color32[] dst, int dstW, int dstH, int dstX, int dstY)
     {
-        for (int y = 0; y < h; y++)
+        // The columns both textures have, copied a row at a time.
+        int x0 = Math.Max(0, Math.Max(-srcX, -dstX)), x1 = Math.Min(w, Math.Min(srcW - srcX, dstW - dstX));
+        for (int y = 0; y < h && x1 > x0; y++)
         {
             int sy = srcY + y, dy = dstY + y;
             if (sy < 0 || sy >= srcH || dy < 0 || dy >= dstH) continue;
-            for (int x = 0; x < w; x++)
-            {
-                int sx = srcX + x, dx = dstX + x;
-                if (sx >= 0 && sx < srcW && dx >= 0 && dx < dstW)
-                    dst[dy * dstW + dx] = src[sy * srcW + sx];
-            }
+            src.AsSpan(sy * srcW + srcX + x0, x1 - x0).CopyTo(dst.AsSpan(dy * dstW + dstX + x0));
         }
     }
 
