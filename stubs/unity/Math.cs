@@ -9,13 +9,11 @@ public static class Mathf
     public const float PI = MathF.PI;
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
-    public const float Epsilon = float.Epsilon;
 
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Tan(float f) => MathF.Tan(f);
     public static float Asin(float f) => MathF.Asin(f);
-    public static float Acos(float f) => MathF.Acos(f);
     public static float Atan(float f) => MathF.Atan(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
@@ -31,8 +29,6 @@ public static class Mathf
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
 }
 
 public struct Vector2 : IEquatable<Vector2>
@@ -315,8 +311,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         return r;
     }
 
-    public Vector4 GetColumn(int i) => new(this[0, i], this[1, i], this[2, i], this[3, i]);
-    public Vector4 GetRow(int i) => new(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
 
     public Vector3 MultiplyPoint(Vector3 p)
     {
@@ -328,11 +322,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyVector(Vector3 v) => new(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 
     public static Matrix4x4 Translate(Vector3 t) => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f, m03 = t.x, m13 = t.y, m23 = t.z };
 
@@ -363,18 +352,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
             m22 = -(far + near) / (far - near), m23 = -2f * far * near / (far - near),
             m32 = -1f,
         };
-    }
-
-    public Matrix4x4 transpose
-    {
-        get
-        {
-            var r = new Matrix4x4();
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++)
-                    r[i, j] = this[j, i];
-            return r;
-        }
     }
 
     public Matrix4x4 inverse
@@ -434,9 +411,6 @@ public struct Color : IEquatable<Color>
     public static Color black => new(0f, 0f, 0f, 1f);
     public static Color white => new(1f, 1f, 1f, 1f);
     public static Color clear => new(0f, 0f, 0f, 0f);
-    public static Color red => new(1f, 0f, 0f, 1f);
-    public static Color green => new(0f, 1f, 0f, 1f);
-    public static Color blue => new(0f, 0f, 1f, 1f);
 
     public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
     public static Color operator *(Color a, float d) => new(a.r * d, a.g * d, a.b * d, a.a * d);

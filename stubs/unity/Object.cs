@@ -36,8 +36,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => (int)(Pointer.ToInt64() / 16);
-
         // Destruction takes effect at once; the host's player loop skips what was destroyed.
         public static void Destroy(Object obj)
         {
@@ -45,8 +43,6 @@ namespace UnityEngine
             obj.Destroyed = true;
             obj.OnDestroyed();
         }
-
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -102,18 +98,12 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var type in components) AddComponent(type);
-        }
-
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public SceneManagement.Scene scene => new(SceneName);
 
         public void SetActive(bool value) => _activeSelf = value;
 
@@ -185,20 +175,6 @@ namespace UnityEngine
                 Collect(child.gameObject, includeInactive, list);
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (var go in All)
-                if (go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (var go in All)
-                if (go.tag == tag && go.activeInHierarchy) return go;
-            return null;
-        }
-
         internal override void OnDestroyed()
         {
             var own = transform;
@@ -234,16 +210,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => _gameObject.GetComponentsInChildren<T>(includeInactive);
 
-        public T GetComponentInParent<T>() where T : class
-        {
-            for (var t = transform; t != null; t = t.parent)
-            {
-                var found = t.gameObject.GetComponent<T>();
-                if (found != null) return found;
-            }
-            return null;
-        }
-
         internal override void OnDestroyed()
         {
             (this as MonoBehaviour)?.Send("OnDestroy");
@@ -276,16 +242,6 @@ namespace UnityEngine
             var coroutine = new Coroutine(routine);
             Coroutines.Add(coroutine);
             return coroutine;
-        }
-
-        public void StopCoroutine(Coroutine coroutine)
-        {
-            if (coroutine != null) coroutine.Done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var c in Coroutines) c.Done = true;
         }
 
         // Calls the named magic method, public or private, when the behaviour's class declares one.

@@ -10,7 +10,6 @@ public struct Scene
 
     public string name { get; }
     public bool isLoaded => name != null && SceneManager.Loaded.Contains(name);
-    public bool IsValid() => name != null;
 }
 
 public static class SceneManager
@@ -23,8 +22,6 @@ public static class SceneManager
     public static int sceneCount => Loaded.Count;
 
     public static Scene GetSceneAt(int index) => new(Loaded[index]);
-
-    public static Scene GetActiveScene() => new(ActiveSceneName);
 
     // Host side: a scene is loaded (objects made afterwards belong to it) or unloaded.
     public static void HostLoad(string name)

@@ -1,11 +1,10 @@
 // Stand-in for Unity's Transform: a hierarchy of local position, rotation and scale, with the
 // world pose and matrices worked out from the parents.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal readonly List<Transform> Children = new();
     private Transform _parent;
@@ -23,9 +22,6 @@ public class Transform : Component, IEnumerable
     public Transform root => _parent == null ? this : _parent.root;
     public int childCount => Children.Count;
     public Transform GetChild(int index) => Children[index];
-    public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
-    public void SetAsLastSibling() { if (_parent != null) { _parent.Children.Remove(this); _parent.Children.Add(this); } }
-    public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
     public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -92,12 +88,6 @@ public class Transform : Component, IEnumerable
         set => rotation = Quaternion.Euler(value);
     }
 
-    public Vector3 localEulerAngles
-    {
-        get => localRotation.eulerAngles;
-        set => localRotation = Quaternion.Euler(value);
-    }
-
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
@@ -108,32 +98,15 @@ public class Transform : Component, IEnumerable
         this.rotation = rotation;
     }
 
-    public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation)
-    {
-        localPosition = position;
-        localRotation = rotation;
-    }
-
     public virtual Matrix4x4 localMatrix => Matrix4x4.TRS(localPosition, localRotation, localScale);
 
     public Matrix4x4 localToWorldMatrix => _parent == null ? localMatrix : _parent.localToWorldMatrix * localMatrix;
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-    public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-    public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
     public Transform Find(string childName)
     {
         foreach (var child in Children)
             if (child.name == childName) return child;
         return null;
-    }
-
-    public bool IsChildOf(Transform other)
-    {
-        for (var t = this; t != null; t = t._parent)
-            if (t == other) return true;
-        return false;
     }
 }
