@@ -35,6 +35,7 @@ internal static class Harness
             s_loaded = true;
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), $"vrisingvr-tests-{Environment.ProcessId}");
             Directory.CreateDirectory(Paths.ConfigPath);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Paths.BepInExRootPath, true);
             Native.Load(AppContext.BaseDirectory);
             ManualLogSource.LineWritten += line => { lock (Log) Log.Add(line); };
             Game.BuildMenu();
@@ -71,11 +72,12 @@ internal static class Harness
         Desktop.KeyUp(key);
     }
 
-    /// <summary>Loads the world and runs until the plug-in has seen it (it checks the scenes twice a second).</summary>
+    /// <summary>Loads the world and runs until the plug-in has seen it: it checks the scenes twice a second
+    /// and looks the game's client world up at most once a second.</summary>
     public static void World()
     {
         Game.LoadWorld();
-        Frames(60);
+        Frames(100);
     }
 
     public static bool Logged(string text) => Log.Any(line => line.Contains(text));

@@ -411,6 +411,7 @@ public struct Color : IEquatable<Color>
     public static Color black => new(0f, 0f, 0f, 1f);
     public static Color white => new(1f, 1f, 1f, 1f);
     public static Color clear => new(0f, 0f, 0f, 0f);
+    public static Color green => new(0f, 1f, 0f, 1f);
 
     public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
     public static Color operator *(Color a, float d) => new(a.r * d, a.g * d, a.b * d, a.a * d);

@@ -166,6 +166,13 @@ namespace UnityEngine
             return list.ToArray();
         }
 
+        public static GameObject Find(string name)
+        {
+            foreach (var go in All)
+                if (go.name == name && go.activeInHierarchy) return go;
+            return null;
+        }
+
         private static void Collect<T>(GameObject go, bool includeInactive, List<T> list) where T : class
         {
             if (!includeInactive && !go.activeInHierarchy) return;
