@@ -10,7 +10,6 @@ public static class OpenVR
 {
     public const uint k_unMaxTrackedDeviceCount = 64;
     public const uint k_unTrackedDeviceIndex_Hmd = 0;
-    public const uint k_unTrackedDeviceIndexInvalid = 0xFFFFFFFF;
 
     private static readonly CVRSystem s_system = new();
     private static readonly CVRCompositor s_compositor = new();

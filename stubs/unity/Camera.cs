@@ -23,7 +23,7 @@ public struct LayerMask
 public sealed class Camera : Behaviour
 {
     private float? _aspect;
-    private Matrix4x4? _projection, _worldToCamera, _culling;
+    private Matrix4x4? _projection, _worldToCamera;
 
     public int cullingMask { get; set; } = -1;
     public int eventMask { get; set; } = -1;
@@ -50,15 +50,11 @@ public sealed class Camera : Behaviour
         set => _aspect = value;
     }
 
-    public void ResetAspect() => _aspect = null;
-
     public Matrix4x4 projectionMatrix
     {
         get => _projection ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
         set => _projection = value;
     }
-
-    public void ResetProjectionMatrix() => _projection = null;
 
     // Unity's view space looks down -Z: the inverse of the unscaled pose with the Z row negated.
     public Matrix4x4 worldToCameraMatrix
@@ -75,13 +71,8 @@ public sealed class Camera : Behaviour
 
     public void ResetWorldToCameraMatrix() => _worldToCamera = null;
 
-    public Matrix4x4 cullingMatrix
-    {
-        get => _culling ?? projectionMatrix * worldToCameraMatrix;
-        set => _culling = value;
-    }
-
-    public void ResetCullingMatrix() => _culling = null;
+    // No culling matrix is kept: nothing is culled.
+    public void ResetCullingMatrix() { }
 
     // The first enabled camera on an active object tagged "MainCamera".
     public static Camera main
@@ -118,7 +109,6 @@ public sealed class Camera : Behaviour
         _aspect = other._aspect;
         _projection = other._projection;
         _worldToCamera = other._worldToCamera;
-        _culling = other._culling;
         gameObject.layer = other.gameObject.layer;
         transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
     }

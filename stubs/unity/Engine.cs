@@ -238,7 +238,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime => deltaTime;
         public static float time => (float)frameCount / Host.Engine.FrameRate;
         public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
     }
 
     public static class Application

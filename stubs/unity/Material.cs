@@ -56,7 +56,6 @@ public class Material : Object
     public void SetColor(string name, Color value) => Colors[name] = value;
     public Color GetColor(string name) => Colors.TryGetValue(name, out var c) ? c : default;
     public void SetFloat(string name, float value) => Floats[name] = value;
-    public float GetFloat(string name) => Floats.TryGetValue(name, out var f) ? f : 0f;
     public void SetTexture(string name, Texture value) => Textures[name] = value;
     public Texture GetTexture(string name) => Textures.TryGetValue(name, out var t) ? t : null;
 }

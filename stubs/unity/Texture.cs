@@ -2,7 +2,6 @@
 // live native pointers), Texture2D, their format enums, and ScreenCapture. Nothing is on a GPU: each
 // texture holds a Color32 pixel buffer, row-major with row 0 at the bottom as in Unity's texture space.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -66,7 +65,6 @@ public class Texture : Object
 
 public class RenderTexture : Texture
 {
-    private static readonly Dictionary<IntPtr, RenderTexture> s_live = new();
     private static RenderTexture s_active, s_screen;
 
     public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
@@ -96,8 +94,6 @@ public class RenderTexture : Texture
     }
 
     // The window's back buffer, following Screen's size (its contents are dropped on a resize).
-    internal static RenderTexture ScreenBuffer => GetScreenBuffer();
-
     internal static RenderTexture GetScreenBuffer()
     {
         int w = Screen.width, h = Screen.height;
@@ -113,14 +109,12 @@ public class RenderTexture : Texture
         return s_screen;
     }
 
-    internal static RenderTexture FromNativePtr(IntPtr ptr) => s_live.TryGetValue(ptr, out var rt) ? rt : null;
 
     public bool Create()
     {
         if (Pixels != null) return true;
         Pixels = new Color32[width * height];
         NativePtr = NewNativePtr();
-        s_live[NativePtr] = this;
         return true;
     }
 
@@ -129,7 +123,6 @@ public class RenderTexture : Texture
     public void Release()
     {
         if (Pixels == null) return;
-        s_live.Remove(NativePtr);
         Pixels = null;
         NativePtr = IntPtr.Zero;
     }
@@ -184,7 +177,6 @@ public sealed class Texture2D : Texture
         colors.AsSpan().CopyTo(Readable());
     }
 
-    public Il2CppStructArray<Color32> GetPixels32() => (Color32[])Readable().Clone();
 
     // Reads a block of the active render texture (the screen when none is) into the CPU copy.
     public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)

@@ -32,16 +32,6 @@ public sealed class Canvas : Behaviour
 
     public bool isRootCanvas => Parents(transform.parent).All(t => t.gameObject.GetComponent<Canvas>() == null);
 
-    public Canvas rootCanvas
-    {
-        get
-        {
-            var root = this;
-            foreach (var t in Parents(transform.parent))
-                root = t.gameObject.GetComponent<Canvas>() ?? root;
-            return root;
-        }
-    }
 
     // A CanvasScaler on the canvas decides its scale, as the scaler drives it every frame in Unity.
     public float scaleFactor
@@ -103,14 +93,9 @@ public sealed class CanvasGroup : Behaviour
 
 public sealed class CanvasRenderer : Component
 {
-    private float _alpha = 1f;
-
-    public void SetAlpha(float alpha) => _alpha = alpha;
-    public float GetAlpha() => _alpha;
-
     public float GetInheritedAlpha()
     {
-        var alpha = _alpha;
+        var alpha = 1f;
         foreach (var group in CanvasGroup.Above(transform)) alpha *= group.alpha;
         return alpha;
     }

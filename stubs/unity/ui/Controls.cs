@@ -37,7 +37,6 @@ public class Slider : Selectable
     public class SliderEvent : UnityEvent<float> { }
 
     private float _min, _max = 1f, _value;
-    private bool _wholeNumbers;
     private RectTransform _fillRect, _handleRect;
     private Direction _direction;
 
@@ -47,11 +46,10 @@ public class Slider : Selectable
     public Direction direction { get => _direction; set { _direction = value; UpdateVisuals(); } }
     public float minValue { get => _min; set { _min = value; Set(_value, true); UpdateVisuals(); } }
     public float maxValue { get => _max; set { _max = value; Set(_value, true); UpdateVisuals(); } }
-    public bool wholeNumbers { get => _wholeNumbers; set { _wholeNumbers = value; Set(_value, true); UpdateVisuals(); } }
 
     public float value
     {
-        get => _wholeNumbers ? MathF.Round(_value) : _value;
+        get => _value;
         set => Set(value, true);
     }
 
@@ -69,7 +67,6 @@ public class Slider : Selectable
     private void Set(float input, bool notify)
     {
         var v = Mathf.Clamp(input, _min, _max);
-        if (_wholeNumbers) v = MathF.Round(v);
         if (v == _value) return;
         _value = v;
         UpdateVisuals();

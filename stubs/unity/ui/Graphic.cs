@@ -81,13 +81,8 @@ public abstract class MaskableGraphic : Graphic
 
 public class Image : MaskableGraphic
 {
-    public enum Type { Simple, Sliced, Tiled, Filled }
-    public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-
     private float _fillAmount = 1f;
 
-    public Type type { get; set; }
-    public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
     public float fillAmount { get => _fillAmount; set => _fillAmount = Mathf.Clamp01(value); }
 }
 
