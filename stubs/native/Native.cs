@@ -71,8 +71,6 @@ public static unsafe class Headset
         ["chaperone"] = (801, 0xFFFFFFFF),   // ChaperoneUniverseHasChanged
     };
 
-    // Back to a fresh runtime with a headset: 2016x2240, 90 Hz, IPD 63 mm, identity pose, valid.
-    public static void Reset() => host_vr_reset();
     public static void SetPresent(bool present) => host_vr_set_present(present ? 1 : 0);
     public static void SetRenderSize(uint width, uint height) => host_vr_set_render_size(width, height);
     // Raw tangents of the eye's frustum edges (top negative, bottom positive), as GetProjectionRaw.
@@ -197,7 +195,6 @@ public static unsafe class Headset
         public int Pad;
     }
 
-    [DllImport(Lib)] private static extern void host_vr_reset();
     [DllImport(Lib)] private static extern void host_vr_set_present(int present);
     [DllImport(Lib)] private static extern void host_vr_set_render_size(uint width, uint height);
     [DllImport(Lib)] private static extern void host_vr_set_projection(int eye, float l, float r, float t, float b);

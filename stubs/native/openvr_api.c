@@ -135,7 +135,7 @@ static void set_projection(int eye, float l, float r, float t, float b) {
     vr.projection[eye][2] = t; vr.projection[eye][3] = b;
 }
 
-EXPORT void host_vr_reset(void) {
+static void reset_runtime(void) {
     memset(&vr, 0, sizeof vr);
     vr.s.present = 1;
     vr.width = 2016; vr.height = 2240;
@@ -150,7 +150,7 @@ EXPORT void host_vr_reset(void) {
     vr_ready = 1;
 }
 
-static void ensure(void) { if (!vr_ready) host_vr_reset(); }
+static void ensure(void) { if (!vr_ready) reset_runtime(); }
 
 // The host's clock once it sets one (deterministic runs), else the system's monotonic clock.
 static double now(void) {

@@ -117,33 +117,6 @@ namespace Host
             }
         }
 
-        // Back to a fresh engine for the next test: objects destroyed, scenes, time and settings reset.
-        public static void Reset()
-        {
-            DestroyAll();
-            FlushPluginEvents();
-            UnityEngine.SceneManagement.SceneManager.Loaded.Clear();
-            RenderTexture.active = null;
-            RenderPipelineManager.beginContextRendering = null;
-            RenderPipelineManager.endCameraRendering = null;
-            HDCamera.Prune(true);
-            s_begun.Clear();
-            s_wheel = 0f;
-            Mouse.current.scroll.Value = default;
-            Time.frameCount = 0;
-            Application.targetFrameRate = -1;
-            QualitySettings.vSyncCount = 1;
-            Cursor.visible = true;
-            Focused = true;
-            ScreenWidth = 1920;
-            ScreenHeight = 1080;
-            GraphicsApi = GraphicsDeviceType.Direct3D11;
-            QuitRequested = HasQuit = false;
-            LastFrame = new List<DrawEntry>();
-            CurrentFrame = new List<DrawEntry>();
-            Errors.Clear();
-        }
-
         internal static void Record(DrawEntry entry) => CurrentFrame.Add(entry);
 
         internal static void QueuePluginEvent(IntPtr fn, int id) => s_pluginEvents.Enqueue((fn, id));
@@ -203,7 +176,7 @@ namespace Host
         // render hook or a plain render, followed by endCameraRendering.
         private static void Render()
         {
-            HDCamera.Prune(false);
+            HDCamera.Prune();
             var cameras = UnityEngine.Camera.Rendered();
             var context = new ScriptableRenderContext();
             var list = new Il2CppSystem.Collections.Generic.List<UnityEngine.Camera>();

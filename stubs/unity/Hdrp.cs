@@ -140,10 +140,10 @@ public class HDCamera
         mainViewConstants.projMatrix = camera.projectionMatrix;
     }
 
-    // Forgets destroyed cameras (and, for a reset, all of them).
-    internal static void Prune(bool all)
+    // Forgets destroyed cameras.
+    internal static void Prune()
     {
         foreach (var cam in new List<Camera>(s_cameras.Keys))
-            if (all || cam == null) s_cameras.Remove(cam);
+            if (cam == null) s_cameras.Remove(cam);
     }
 }
