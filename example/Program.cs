@@ -43,7 +43,7 @@ while ((line = Console.ReadLine()) != null && !Engine.HasQuit)
         switch (word[0])
         {
             case "frames": Run((int)F(1, 1)); break;
-            case "press": Desktop.KeyDown(word[1]); Run(1); Desktop.KeyUp(word[1]); break;
+            case "press": Desktop.KeyDown(word[1]); Run(1); Desktop.KeyUp(word[1]); Run(1); break;
             case "hold": Desktop.KeyDown(word[1]); break;
             case "release": Desktop.KeyUp(word[1]); break;
             case "mouse": Desktop.SetCursorInClient((int)F(1), (int)F(2)); break;

@@ -1,6 +1,6 @@
 // Host side of the Unity UI stand-in: plays the player's mouse on the overlay canvases (a click at a
 // screen pixel reaches the top-most raycast target and clicks its Button or moves its Slider) and lists
-// the on-screen buttons, sliders and texts for the start's `ui` command.
+// the on-screen buttons, sliders, texts and raw images for the start's `ui` command.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -38,7 +38,8 @@ public static class Ui
         return $"{hit.GetType().Name} {Path(hit.transform)}";
     }
 
-    // One line per on-screen Button, Slider and text: kind, object path, screen rectangle, value or text.
+    // One line per on-screen Button, Slider, text and RawImage: kind, object path, screen rectangle, value,
+    // text or texture name.
     public static IEnumerable<string> List()
     {
         foreach (var canvas in Canvas.OverlayCanvases(0))
@@ -51,6 +52,7 @@ public static class Ui
                 Slider s => $" value {Num(s.value)} ({Num(s.minValue)}..{Num(s.maxValue)})",
                 Text t => $" \"{Escape(t.text)}\"",
                 TMP_Text t => $" \"{Escape(t.text)}\"",
+                RawImage i => $" texture {i.texture?.name ?? "none"}",
                 _ => null,
             };
             if (extra == null) continue;
