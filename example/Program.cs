@@ -46,7 +46,7 @@ while ((line = Console.ReadLine()) != null && !Engine.HasQuit)
             case "press": Desktop.KeyDown(word[1]); Run(1); Desktop.KeyUp(word[1]); Run(1); break;
             case "hold": Desktop.KeyDown(word[1]); break;
             case "release": Desktop.KeyUp(word[1]); break;
-            case "mouse": Desktop.SetCursorInClient((int)F(1), (int)F(2)); break;
+            case "mouse": Desktop.SetCursor((int)F(1), (int)F(2)); break;
             case "wheel": Engine.Wheel(F(1)); break;
             case "click": Console.WriteLine("click: " + Ui.Click(F(1), F(2))); break;
             case "ui": foreach (var entry in Ui.List()) Console.WriteLine(entry); break;

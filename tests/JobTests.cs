@@ -300,7 +300,7 @@ public class JobTests
     public void Job11_VrCursorDrawnAtMouseOverScreen()
     {
         Harness.Fresh();
-        Desktop.SetCursorInClient(300, 200);
+        Desktop.SetCursor(300, 200);
         Harness.Frames(2);
         Assert.True(Overlay("vrisingvr.screen").Visible);
         var cursor = GameObject.Find("VRisingVR_Cursor");
@@ -327,9 +327,9 @@ public class JobTests
         Assert.DoesNotContain(Engine.LastFrame, d => d.Mesh == "VRisingVR_DeskWindow");
 
         Desktop.KeyDown("G");
-        Desktop.SetCursorInClient(500, 500);
+        Desktop.SetCursor(500, 500);
         Harness.Frames(1);
-        Desktop.SetCursorInClient(600, 400);
+        Desktop.SetCursor(600, 400);
         Engine.Wheel(2f);
         Harness.Frames(1);
         Desktop.KeyUp("G");

@@ -68,10 +68,10 @@ public class ConfigFile
         File.WriteAllText(ConfigFilePath, text.ToString());
     }
 
-    internal void OnSettingChanged(ConfigEntryBase entry)
+    internal void OnSettingChanged()
     {
         if (SaveOnConfigSet) Save();
-        SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+        SettingChanged?.Invoke(this, new SettingChangedEventArgs());
     }
 
     private void Read()
@@ -111,9 +111,6 @@ public class ConfigDescription
 
 public sealed class SettingChangedEventArgs : EventArgs
 {
-    public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-
-    public ConfigEntryBase ChangedSetting { get; }
 }
 
 public abstract class ConfigEntryBase
@@ -180,7 +177,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             if (Description.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
             if (EqualityComparer<T>.Default.Equals(_value, value)) return;
             _value = value;
-            ConfigFile.OnSettingChanged(this);
+            ConfigFile.OnSettingChanged();
         }
     }
 
@@ -198,7 +195,6 @@ public abstract class AcceptableValueBase
     public Type ValueType { get; }
 
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
     public abstract string ToDescriptionString();
 }
 
@@ -215,8 +211,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 
     public override object Clamp(object value) =>
         MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
     public override string ToDescriptionString() =>
         $"# Acceptable value range: From {TomlTypeConverter.ToText(MinValue)} to {TomlTypeConverter.ToText(MaxValue)}";

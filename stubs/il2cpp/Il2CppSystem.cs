@@ -45,17 +45,6 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.List<T> _items = new();
 
-        public int Count => _items.Count;
-
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
-
         public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
-        public bool Contains(T item) => _items.Contains(item);
-        public void Clear() => _items.Clear();
     }
 }

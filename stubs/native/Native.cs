@@ -76,11 +76,6 @@ public static unsafe class Headset
     // Raw tangents of the eye's frustum edges (top negative, bottom positive), as GetProjectionRaw.
     public static void SetProjection(int eye, float left, float right, float top, float bottom) =>
         host_vr_set_projection(eye, left, right, top, bottom);
-    public static void SetEyeToHead(int eye, float x, float y, float z) =>
-        host_vr_set_eye_to_head(eye, new float[] { 1, 0, 0, x, 0, 1, 0, y, 0, 0, 1, z });
-    public static void SetDisplayFrequency(float hz) => host_vr_set_display_frequency(hz);
-    public static void SetSecondsFromVsyncToPhotons(float seconds) => host_vr_set_vsync_to_photons(seconds);
-    public static void SetTimeSinceLastVsync(float seconds) => host_vr_set_time_since_vsync(seconds);
     // The compositor's clock (frame timing, drops, event ages); the system's monotonic clock until set.
     public static void SetClock(double seconds) => host_vr_set_clock(seconds);
     public static void SetPoseValid(bool valid) => host_vr_set_pose_valid(valid ? 1 : 0);
@@ -198,10 +193,6 @@ public static unsafe class Headset
     [DllImport(Lib)] private static extern void host_vr_set_present(int present);
     [DllImport(Lib)] private static extern void host_vr_set_render_size(uint width, uint height);
     [DllImport(Lib)] private static extern void host_vr_set_projection(int eye, float l, float r, float t, float b);
-    [DllImport(Lib)] private static extern void host_vr_set_eye_to_head(int eye, float[] m12);
-    [DllImport(Lib)] private static extern void host_vr_set_display_frequency(float hz);
-    [DllImport(Lib)] private static extern void host_vr_set_vsync_to_photons(float seconds);
-    [DllImport(Lib)] private static extern void host_vr_set_time_since_vsync(float seconds);
     [DllImport(Lib)] private static extern void host_vr_set_pose(float[] m12);
     [DllImport(Lib)] private static extern void host_vr_set_pose_valid(int valid);
     [DllImport(Lib)] private static extern void host_vr_set_clock(double seconds);
@@ -213,31 +204,18 @@ public static unsafe class Headset
 public static class Desktop
 {
     private const string Lib = "user32";
-    private static int s_windowX, s_windowY;
 
-    // All keys up, cursor at 0,0, the window at 0,0 with a 1920x1080 client area.
-    public static void Reset()
-    {
-        host_win_reset();
-        s_windowX = s_windowY = 0;
-    }
+    // All keys up, cursor at 0,0.
+    public static void Reset() => host_win_reset();
 
     public static void KeyDown(int vk) => host_win_key(vk, 1);
     public static void KeyUp(int vk) => host_win_key(vk, 0);
     public static void KeyDown(string name) => KeyDown(Known(name));
     public static void KeyUp(string name) => KeyUp(Known(name));
 
-    // The cursor in screen pixels (Windows': origin top left).
+    // The cursor in screen pixels (Windows': origin top left). The game window's client area sits at the
+    // screen's top-left corner, so these are its client pixels too.
     public static void SetCursor(int screenX, int screenY) => host_win_set_cursor(screenX, screenY);
-    // The cursor in the game window's client pixels.
-    public static void SetCursorInClient(int x, int y) => SetCursor(s_windowX + x, s_windowY + y);
-
-    // The game window's client area: its top-left corner on the screen and its size.
-    public static void SetWindow(int x, int y, int width, int height)
-    {
-        host_win_set_window(x, y, width, height);
-        (s_windowX, s_windowY) = (x, y);
-    }
 
     // The Windows virtual key of a Unity Key name or a mouse button name; 0 if unknown.
     public static int VirtualKey(string name)
@@ -282,6 +260,5 @@ public static class Desktop
 
     [DllImport(Lib)] private static extern void host_win_key(int vk, int down);
     [DllImport(Lib)] private static extern void host_win_set_cursor(int x, int y);
-    [DllImport(Lib)] private static extern void host_win_set_window(int x, int y, int w, int h);
     [DllImport(Lib)] private static extern void host_win_reset();
 }

@@ -317,7 +317,7 @@ EXPORT int32_t VRCompositor_Submit(int32_t eye, const texture_t *texture, const 
 // (dropped); a gap over 2.5 frame times is a timeout.
 static void end_frame(void) {
     double t = now();
-    double frame = 1.0 / (vr.frequency > 0 ? vr.frequency : 90);
+    double frame = 1.0 / vr.frequency;
     double gap = vr.have_wait ? t - vr.last_wait : frame;
     int n = (int)floor(gap / frame + 0.5);
     if (n < 1) n = 1;
@@ -491,13 +491,6 @@ EXPORT void host_vr_set_projection(int32_t eye, float l, float r, float t, float
     ensure();
     set_projection(eye == 1, l, r, t, b);
 }
-EXPORT void host_vr_set_eye_to_head(int32_t eye, const float *m12) {
-    ensure();
-    memcpy(vr.eye_to_head[eye == 1].m, m12, sizeof(float) * 12);
-}
-EXPORT void host_vr_set_display_frequency(float hz) { ensure(); vr.frequency = hz; }
-EXPORT void host_vr_set_vsync_to_photons(float seconds) { ensure(); vr.vsync_to_photons = seconds; }
-EXPORT void host_vr_set_time_since_vsync(float seconds) { ensure(); vr.since_vsync = seconds; }
 EXPORT void host_vr_set_pose(const float *m12) { ensure(); memcpy(vr.head.m, m12, sizeof(float) * 12); }
 EXPORT void host_vr_set_pose_valid(int32_t valid) { ensure(); vr.head_valid = valid != 0; }
 EXPORT void host_vr_set_clock(double seconds) { ensure(); vr.clock_set = 1; vr.clock = seconds; }

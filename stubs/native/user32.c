@@ -13,7 +13,6 @@ typedef int32_t (*enum_windows_proc)(void *hwnd, intptr_t lparam);
 
 static uint8_t keys[256];
 static point_t cursor;
-static int32_t win_x, win_y, win_w = 1920, win_h = 1080;
 static int window_tag;                 // its address is the game window's handle
 #define GAME_WINDOW ((void *)&window_tag)
 
@@ -45,18 +44,17 @@ EXPORT int32_t GetClassName(void *hwnd, uint16_t *buf, int32_t max) {
     return n;
 }
 
+// The window's 1920x1080 client area sits at the screen's top-left corner.
 EXPORT int32_t ScreenToClient(void *hwnd, point_t *p) {
-    if (hwnd != GAME_WINDOW) return 0;
-    p->x -= win_x;
-    p->y -= win_y;
-    return 1;
+    (void)p;
+    return hwnd == GAME_WINDOW;
 }
 
 EXPORT int32_t GetClientRect(void *hwnd, rect_t *r) {
     if (hwnd != GAME_WINDOW) return 0;
     r->left = r->top = 0;
-    r->right = win_w;
-    r->bottom = win_h;
+    r->right = 1920;
+    r->bottom = 1080;
     return 1;
 }
 
@@ -64,11 +62,7 @@ EXPORT int32_t GetClientRect(void *hwnd, rect_t *r) {
 
 EXPORT void host_win_key(int32_t vk, int32_t down) { if (vk >= 0 && vk < 256) keys[vk] = down != 0; }
 EXPORT void host_win_set_cursor(int32_t x, int32_t y) { cursor.x = x; cursor.y = y; }
-EXPORT void host_win_set_window(int32_t x, int32_t y, int32_t w, int32_t h) {
-    win_x = x; win_y = y; win_w = w; win_h = h;
-}
 EXPORT void host_win_reset(void) {
     for (int i = 0; i < 256; i++) keys[i] = 0;
     cursor.x = cursor.y = 0;
-    host_win_set_window(0, 0, 1920, 1080);
 }

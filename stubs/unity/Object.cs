@@ -100,7 +100,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
-        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }

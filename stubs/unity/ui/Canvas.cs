@@ -32,7 +32,6 @@ public sealed class Canvas : Behaviour
 
     public bool isRootCanvas => Parents(transform.parent).All(t => t.gameObject.GetComponent<Canvas>() == null);
 
-
     // A CanvasScaler on the canvas decides its scale, as the scaler drives it every frame in Unity.
     public float scaleFactor
     {
@@ -111,12 +110,4 @@ public struct Bounds
         m_Center = center;
         m_Extents = size * 0.5f;
     }
-
-    public Vector3 center { get => m_Center; set => m_Center = value; }
-    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-    public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-    public Vector3 min => m_Center - m_Extents;
-    public Vector3 max => m_Center + m_Extents;
-
-    public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
 }

@@ -10,7 +10,6 @@ namespace UnityEngine.UI;
 public class Selectable : UIBehaviour
 {
     public bool interactable { get; set; } = true;
-    public Graphic targetGraphic { get; set; }
 
     // Interactable itself and not switched off by a CanvasGroup above it.
     public bool IsInteractable()
@@ -122,12 +121,11 @@ public static class DefaultControls
         handleArea.anchorMin = Vector2.zero;
         handleArea.anchorMax = Vector2.one;
         var handle = Element("Handle", handleArea, new Vector2(20f, 0f));
-        var handleImage = handle.gameObject.AddComponent<Image>();
+        handle.gameObject.AddComponent<Image>();
 
         var slider = root.gameObject.AddComponent<Slider>();
         slider.fillRect = fill;
         slider.handleRect = handle;
-        slider.targetGraphic = handleImage;
         slider.direction = Slider.Direction.LeftToRight;
         return root.gameObject;
     }
@@ -135,8 +133,8 @@ public static class DefaultControls
     public static GameObject CreateButton(Resources resources)
     {
         var root = Element("Button", null, new Vector2(160f, 30f));
-        var image = root.gameObject.AddComponent<Image>();
-        root.gameObject.AddComponent<Button>().targetGraphic = image;
+        root.gameObject.AddComponent<Image>();
+        root.gameObject.AddComponent<Button>();
 
         var label = Element("Text", root, Vector2.zero);
         label.anchorMin = Vector2.zero;

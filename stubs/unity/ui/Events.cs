@@ -10,8 +10,6 @@ namespace UnityEngine.Events
         private readonly List<Action> _listeners = new();
 
         public void AddListener(Action call) => _listeners.Add(call);
-        public void RemoveListener(Action call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke()
         {
@@ -24,8 +22,6 @@ namespace UnityEngine.Events
         private readonly List<Action<T0>> _listeners = new();
 
         public void AddListener(Action<T0> call) => _listeners.Add(call);
-        public void RemoveListener(Action<T0> call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke(T0 arg)
         {

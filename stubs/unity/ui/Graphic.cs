@@ -54,20 +54,6 @@ public abstract class Graphic : UIBehaviour
     public RectTransform rectTransform => transform as RectTransform;
     public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
 
-    // The nearest enabled canvas on this object or its parents.
-    public Canvas canvas
-    {
-        get
-        {
-            foreach (var t in Canvas.Parents(transform))
-            {
-                var c = t.gameObject.GetComponent<Canvas>();
-                if (c != null && c.isActiveAndEnabled) return c;
-            }
-            return null;
-        }
-    }
-
     internal override void OnAttached()
     {
         RectTransform.Require(gameObject);
