@@ -21,8 +21,7 @@ namespace UnityEngine
     {
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f)
         {
-            var target = RenderTexture.active != null ? RenderTexture.active : RenderTexture.GetScreenBuffer();
-            RenderOps.Clear(target, clearColor, backgroundColor);
+            RenderOps.Clear(RenderTexture.ActiveOrScreen(), clearColor, backgroundColor);
         }
 
         // Queued for the "render thread": run after the frame, or when GetNativeTexturePtr flushes.
@@ -172,7 +171,7 @@ namespace UnityEngine.Rendering
         internal Texture Target;
         internal Matrix4x4 View = Matrix4x4.identity, Projection = Matrix4x4.identity;
 
-        internal static RenderOps Fresh() => new() { Target = RenderTexture.active != null ? RenderTexture.active : RenderTexture.GetScreenBuffer() };
+        internal static RenderOps Fresh() => new() { Target = RenderTexture.ActiveOrScreen() };
 
         internal static Texture CameraTarget() => (Camera != null ? Camera.Target : null) ?? RenderTexture.GetScreenBuffer();
 

@@ -109,6 +109,8 @@ public class RenderTexture : Texture
         return s_screen;
     }
 
+    // What draws and reads act on: the active render texture, the window when none is.
+    internal static RenderTexture ActiveOrScreen() => s_active != null ? s_active : GetScreenBuffer();
 
     public bool Create()
     {
@@ -177,11 +179,10 @@ public sealed class Texture2D : Texture
         colors.AsSpan().CopyTo(Readable());
     }
 
-
     // Reads a block of the active render texture (the screen when none is) into the CPU copy.
     public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
     {
-        var from = RenderTexture.active != null ? RenderTexture.active : RenderTexture.GetScreenBuffer();
+        var from = RenderTexture.ActiveOrScreen();
         Copy(from.Pixels, from.width, from.height, (int)source.x, (int)source.y, (int)source.width, (int)source.height,
             Readable(), width, height, destX, destY);
     }
