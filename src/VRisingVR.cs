@@ -502,7 +502,15 @@ internal static class SubmitBridge
             {
                 // The returned count goes up even when the compositor is null or the submit
                 // throws. Without this, one failed frame would leave PosesPending true forever.
-                Interlocked.Increment(ref s_posesReturned);
+                // It stops at the queued count: a submit that MarkPosesReturned or
+                // ResetErrorState already counted as returned still runs its event here later.
+                int returned;
+                do
+                {
+                    returned = Volatile.Read(ref s_posesReturned);
+                }
+                while (returned < Volatile.Read(ref s_submitsQueued)
+                    && Interlocked.CompareExchange(ref s_posesReturned, returned + 1, returned) != returned);
             }
         }
         catch (Exception ex)

@@ -100,6 +100,12 @@ public class RuleSubmitTests
             Submit(tex[0], tex[1], first);           // the wait before it
             Submit(tex[0], tex[1], RuleUtil.Pose(50f, 0f));
             Assert.Equal((1, 1, 1), SubmitBridge.TakePairingStats());
+
+            // A submit counted as returned before its event runs leaves nothing pending once it has run.
+            SubmitBridge.QueueSubmit(tex[0], tex[1], first);
+            SubmitBridge.MarkPosesReturned();
+            Engine.FlushPluginEvents();
+            Assert.False(SubmitBridge.PosesPending);
         }
         finally
         {
