@@ -168,9 +168,9 @@ internal sealed class GroundReticle
         _material = new Material(Canvas.GetDefaultCanvasMaterial()) { name = "VRisingVR_GroundCursor", hideFlags = HideFlags.HideAndDontSave };
         _material.SetColor("_TextureSampleAdd", default(Color));
         _material.SetFloat("_UIVertexColorAlwaysGammaSpace", 0f);
-        _material.SetFloat("unity_GUIZTestMode", 4f);  // LessEqual
+        _material.SetFloat("unity_GUIZTestMode", (float)CompareFunction.LessEqual);
         _hidden = new Material(_material) { name = "VRisingVR_GroundCursorHidden", hideFlags = HideFlags.HideAndDontSave };
-        _hidden.SetFloat("unity_GUIZTestMode", 5f);    // Greater: only ever behind one
+        _hidden.SetFloat("unity_GUIZTestMode", (float)CompareFunction.Greater);
 
         _vertices = new Il2CppStructArray<Vector3>(4);
         var uvs = new Il2CppStructArray<Vector2>(4);

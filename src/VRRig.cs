@@ -116,7 +116,6 @@ namespace VRisingVR
             FrameSettingsField.LensDistortion,
             FrameSettingsField.ChromaticAberration,
             FrameSettingsField.PaniniProjection,
-            (FrameSettingsField)87,
             FrameSettingsField.Vignette,
         };
 
@@ -1174,9 +1173,9 @@ namespace VRisingVR
             {
                 SetFrameSetting(ref fs, ref mask, FrameSettingsField.Postprocess, false);
             }
-            // One field is forced on for every eye at every isolation level, after all the
-            // removals above, so no level can turn it off.
-            SetFrameSetting(ref fs, ref mask, (FrameSettingsField)78, true);
+            // Asymmetric projection is forced on for every eye at every isolation level, after all
+            // the removals above, so no level can turn it off.
+            SetFrameSetting(ref fs, ref mask, FrameSettingsField.AsymmetricProjection, true);
 
             hd.m_RenderingPathCustomFrameSettings = fs;
             hd.renderingPathCustomFrameSettingsOverrideMask = mask;

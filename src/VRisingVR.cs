@@ -495,7 +495,7 @@ internal static class SubmitBridge
                 // can then be sorted as matching the newest wait (paired), the one before it
                 // (stale) or neither (other).
                 s_previousWaitPose = s_lastWaitPose;
-                s_lastWaitPose = s_renderPoses[0].mDeviceToAbsoluteTracking;
+                s_lastWaitPose = s_renderPoses[OpenVR.k_unTrackedDeviceIndex_Hmd].mDeviceToAbsoluteTracking;
                 s_haveWaitPose = true;
             }
             finally

@@ -39,7 +39,7 @@ internal sealed class VrSettingsPanel
     private bool _failed;
 
     /// <summary>Writing the settings file on every change would be slow while a slider is dragged, so
-    /// Save on Config Set is turned off while this panel is open. Instead the file is written once after
+    /// SaveOnConfigSet is turned off while this panel is open. Instead the file is written once after
     /// a half-second pause in editing, and once more when the panel closes.</summary>
     private bool _saveHooked;
     /// <summary>

@@ -242,7 +242,7 @@ internal sealed class WorldBars
         material.mainTexture = texture;
         material.SetColor("_TextureSampleAdd", default(Color));
         material.SetFloat("_UIVertexColorAlwaysGammaSpace", 0f);
-        material.SetFloat("unity_GUIZTestMode", 8f);
+        material.SetFloat("unity_GUIZTestMode", (float)CompareFunction.Always);
         return material;
     }
 
