@@ -52,7 +52,7 @@ internal sealed class DesktopMirror
             // The command buffer and delegate are created once and reused across attaches, so the
             // same delegate instance can be removed from customRender later.
             _commands ??= new CommandBuffer { name = "VRisingVR desktop mirror" };
-            _callback ??= (Il2CppSystem.Action<ScriptableRenderContext, HDCamera>)new Action<ScriptableRenderContext, HDCamera>(OnCustomRender);
+            _callback ??= new Action<ScriptableRenderContext, HDCamera>(OnCustomRender);
             data.customRender += _callback;
             _attached = data;
             _camera = game;

@@ -6,7 +6,7 @@ namespace VRisingVR;
 /// <summary>Runs a callback at the end of every frame and logs its failures.</summary>
 internal static class EndOfFrame
 {
-    public static System.Collections.IEnumerator Loop(System.Action callback)
+    public static IEnumerator Loop(System.Action callback)
     {
         // A single wait object is reused for every frame.
         var wait = new WaitForEndOfFrame();
