@@ -368,37 +368,37 @@ internal sealed class DeskWindow
         Heading(anchor, out var fx, out var fz);
         // Turns the forward direction a quarter turn on the floor. Example: forward (0, -1) gives
         // right (1, 0).
-        var lx = -fz; // the view's right, matching Forward and Right
-        var lz = fx;
+        var rx = -fz; // the view's right, matching Forward and Right
+        var rz = fx;
 
         // Forward and Right move the centre along the heading before yaw is applied, so yaw spins
         // the panel about its own centre.
-        var cx = anchor.m3 + fx * forward + lx * right;
+        var cx = anchor.m3 + fx * forward + rx * right;
         var cy = anchor.m7 - Settings.DeskBelowEyes.Value;
-        var cz = anchor.m11 + fz * forward + lz * right;
+        var cz = anchor.m11 + fz * forward + rz * right;
 
         // Yaw turns the default facing about the vertical axis.
         var radians = yawDegrees * Mathf.Deg2Rad;
         var cosY = MathF.Cos(radians);
         var sinY = MathF.Sin(radians);
-        var turnedForwardX = fx * cosY + lx * sinY;
-        var turnedForwardZ = fz * cosY + lz * sinY;
+        var turnedForwardX = fx * cosY + rx * sinY;
+        var turnedForwardZ = fz * cosY + rz * sinY;
         fx = turnedForwardX;
         fz = turnedForwardZ;
         // The right vector is derived again from the turned forward, so the two stay at right
         // angles.
-        lx = -fz;
-        lz = fx;
+        rx = -fz;
+        rz = fx;
 
         var halfWidth = 0.5f * Settings.DeskWidth.Value;
         var halfDepth = 0.5f * Settings.DeskDepth.Value;
         var corners = _vertices.AsSpan();
         // The corner order is near left, far left, far right, near right, which the index list in
         // EnsureResources and the capture text both rely on.
-        Set(ref corners[0], cx - lx * halfWidth - fx * halfDepth, cy, cz - lz * halfWidth - fz * halfDepth);
-        Set(ref corners[1], cx - lx * halfWidth + fx * halfDepth, cy, cz - lz * halfWidth + fz * halfDepth);
-        Set(ref corners[2], cx + lx * halfWidth + fx * halfDepth, cy, cz + lz * halfWidth + fz * halfDepth);
-        Set(ref corners[3], cx + lx * halfWidth - fx * halfDepth, cy, cz + lz * halfWidth - fz * halfDepth);
+        Set(ref corners[0], cx - rx * halfWidth - fx * halfDepth, cy, cz - rz * halfWidth - fz * halfDepth);
+        Set(ref corners[1], cx - rx * halfWidth + fx * halfDepth, cy, cz - rz * halfWidth + fz * halfDepth);
+        Set(ref corners[2], cx + rx * halfWidth + fx * halfDepth, cy, cz + rz * halfWidth + fz * halfDepth);
+        Set(ref corners[3], cx + rx * halfWidth - fx * halfDepth, cy, cz + rz * halfWidth - fz * halfDepth);
         _mesh.vertices = _vertices;
     }
 

@@ -197,10 +197,10 @@ internal static class GameCamera
             var e = _cursorQuery.GetSingletonEntity();
             var cp = Read<CursorPosition>(em, e, _cursorType);
             // The actual pick; when it is all zeros, the player plane.
-            var h = cp.WorldPosition;
+            var hit = cp.WorldPosition;
             // Any nonzero component counts as a real pick. Only the exact all-zero vector, the
             // not-yet-computed marker, falls back to the player plane.
-            ground = h.x != 0f || h.y != 0f || h.z != 0f ? ToVector(h) : ToVector(cp.WorldPositionPlayerPlane);
+            ground = hit.x != 0f || hit.y != 0f || hit.z != 0f ? ToVector(hit) : ToVector(cp.WorldPositionPlayerPlane);
             if (!_loggedAim)
             {
                 _loggedAim = true;

@@ -720,19 +720,19 @@ internal sealed partial class GameHud
             {
                 for (int j = i + 1; j < _parts.Count; j++)
                 {
-                    var b = _parts[i];
-                    var t = _parts[j];
-                    if (b.Bar == t.Bar && Overlap(b, t))
+                    var a = _parts[i];
+                    var b = _parts[j];
+                    if (a.Bar == b.Bar && Overlap(a, b))
                     {
                         // Kinds are never mixed, so a label merged next to a bar never takes the
                         // bar's core flag or extent.
                         _parts[i] = new Part
                         {
-                            U0 = Math.Min(b.U0, t.U0), V0 = Math.Min(b.V0, t.V0),
-                            U1 = Math.Max(b.U1, t.U1), V1 = Math.Max(b.V1, t.V1),
-                            EU0 = Math.Min(b.EU0, t.EU0), EV0 = Math.Min(b.EV0, t.EV0),
-                            EU1 = Math.Max(b.EU1, t.EU1), EV1 = Math.Max(b.EV1, t.EV1),
-                            Margin = Math.Max(b.Margin, t.Margin), Bar = b.Bar,
+                            U0 = Math.Min(a.U0, b.U0), V0 = Math.Min(a.V0, b.V0),
+                            U1 = Math.Max(a.U1, b.U1), V1 = Math.Max(a.V1, b.V1),
+                            EU0 = Math.Min(a.EU0, b.EU0), EV0 = Math.Min(a.EV0, b.EV0),
+                            EU1 = Math.Max(a.EU1, b.EU1), EV1 = Math.Max(a.EV1, b.EV1),
+                            Margin = Math.Max(a.Margin, b.Margin), Bar = a.Bar,
                         };
                         _parts.RemoveAt(j);
                         merged = true;
@@ -987,12 +987,12 @@ internal sealed partial class GameHud
     private void ResolveCanvas()
     {
         var parent = _set.EntriesParent;
-        var close = parent != null ? parent.GetComponent<Canvas>() : null;
+        var canvas = parent != null ? parent.GetComponent<Canvas>() : null;
         // Only a root, screen-space overlay canvas is taken, since restoring the display only
         // applies to a canvas like that.
-        if (close != null && close.isRootCanvas && close.renderMode == RenderMode.ScreenSpaceOverlay)
+        if (canvas != null && canvas.isRootCanvas && canvas.renderMode == RenderMode.ScreenSpaceOverlay)
         {
-            OverheadCanvas = close;
+            OverheadCanvas = canvas;
         }
 
         var sctRoot = parent != null ? parent.parent : null;

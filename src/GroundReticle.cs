@@ -47,24 +47,24 @@ internal sealed class GroundReticle
         var point = new System.Numerics.Vector3(aim.x, aim.y + Lift, aim.z);
         var view = new System.Numerics.Vector3(head.x, head.y, head.z);
 
-        // `near` is the flat direction from the viewer to the aim point.
+        // `forward` is the flat direction from the viewer to the aim point.
         var awayFromViewer = point - view;
-        var near = new System.Numerics.Vector3(awayFromViewer.X, 0f, awayFromViewer.Z);
-        var nearSquared = near.LengthSquared();
+        var forward = new System.Numerics.Vector3(awayFromViewer.X, 0f, awayFromViewer.Z);
+        var forwardSquared = forward.LengthSquared();
         // When the viewer stands almost straight above the aim point the flat direction has no
         // length, so the quad falls back to facing +Z instead of dividing by nearly zero.
-        near = nearSquared > 1E-6f ? near / MathF.Sqrt(nearSquared) : new System.Numerics.Vector3(0f, 0f, 1f);
+        forward = forwardSquared > 1E-6f ? forward / MathF.Sqrt(forwardSquared) : new System.Numerics.Vector3(0f, 0f, 1f);
 
         // Along `aside`, the quad's width: half the reticle to either side of the aim.
-        var aside = new System.Numerics.Vector3(near.Z, 0f, -near.X);
+        var aside = new System.Numerics.Vector3(forward.Z, 0f, -forward.X);
         var half = 0.5f * Settings.ReticleSize.Value;
         var corners = _vertices!.AsSpan();
         // Corner order must match the triangle indices (0,1,2 and 0,2,3) and the UVs set in
         // EnsureResources, or the texture flips or a triangle faces away.
-        corners[0] = Pulled(point - aside * half - near * half, view);  // near left
-        corners[1] = Pulled(point - aside * half + near * half, view);  // far left
-        corners[2] = Pulled(point + aside * half + near * half, view);  // far right
-        corners[3] = Pulled(point + aside * half - near * half, view);  // near right
+        corners[0] = Pulled(point - aside * half - forward * half, view);  // near left
+        corners[1] = Pulled(point - aside * half + forward * half, view);  // far left
+        corners[2] = Pulled(point + aside * half + forward * half, view);  // far right
+        corners[3] = Pulled(point + aside * half - forward * half, view);  // near right
         // The mesh is handed the array again after the spans are written; the writes alone don't
         // update the mesh.
         _mesh!.vertices = _vertices;
@@ -183,20 +183,20 @@ internal sealed class GroundReticle
         uv[3].x = 1f;
 
         var colors = new Il2CppStructArray<Color32>(4);
-        var listOfColors = colors.AsSpan();
+        var vertexColors = colors.AsSpan();
         for (var vertex = 0; vertex < 4; vertex++)
         {
-            listOfColors[vertex] = new Color32(255, 255, 255, 255);
+            vertexColors[vertex] = new Color32(255, 255, 255, 255);
         }
 
         var triangles = new Il2CppStructArray<int>(6);
-        var filledTriangles = triangles.AsSpan();
-        filledTriangles[0] = 0;
-        filledTriangles[1] = 1;
-        filledTriangles[2] = 2;
-        filledTriangles[3] = 0;
-        filledTriangles[4] = 2;
-        filledTriangles[5] = 3;
+        var indices = triangles.AsSpan();
+        indices[0] = 0;
+        indices[1] = 1;
+        indices[2] = 2;
+        indices[3] = 0;
+        indices[4] = 2;
+        indices[5] = 3;
 
         _mesh = new Mesh { name = "VRisingVR_GroundCursor", hideFlags = HideFlags.HideAndDontSave };
         _mesh.MarkDynamic();

@@ -353,7 +353,7 @@ internal sealed class HudLayer
         _cutCommands.Clear();
         var blank = new RenderTargetIdentifier(_blank);
         var atlasId = new RenderTargetIdentifier(_atlas);
-        var wrist = new RenderTargetIdentifier(_target);
+        var targetId = new RenderTargetIdentifier(_target);
         _cutCommands.SetRenderTarget(blank);
         _cutCommands.ClearRenderTarget(true, true, Color.clear);
         _cutCommands.SetRenderTarget(atlasId);
@@ -383,24 +383,24 @@ internal sealed class HudLayer
             cut.InAtlas = false;
             // Only cuts wholly inside the target go to the atlas; partly offscreen ones are still
             // clipped and cut below if they are bars.
-            bool inWrist = cut.Min.X >= 0 && cut.Min.Y >= 0 && cut.Max.X <= w && cut.Max.Y <= h;
+            bool onTarget = cut.Min.X >= 0 && cut.Min.Y >= 0 && cut.Max.X <= w && cut.Max.Y <= h;
             int x0, y0, x1, y1;
             Bounds(cut, w, h, out x0, out y0, out x1, out y1);
-            int wBar = x1 - x0;
-            int hBar = y1 - y0;
+            int cutWidth = x1 - x0;
+            int cutHeight = y1 - y0;
 
-            if (inWrist
+            if (onTarget
                 && !(cut.IsCore && OverlapsOtherCore(cuts, n))
-                && wBar > 0 && hBar > 0 && wBar <= AtlasWidth)
+                && cutWidth > 0 && cutHeight > 0 && cutWidth <= AtlasWidth)
             {
                 // A new shelf starts below the tallest entry of the current row; the 2-pixel gap
                 // keeps sampling from bleeding between entries.
-                if (x + wBar > AtlasWidth) { x = 0; y += rowHeight + 2; rowHeight = 0; }
+                if (x + cutWidth > AtlasWidth) { x = 0; y += rowHeight + 2; rowHeight = 0; }
                 // Entries that no longer fit vertically are skipped with InAtlas left false, so
                 // the HUD does not show them from the atlas.
-                if (y + hBar <= AtlasHeight)
+                if (y + cutHeight <= AtlasHeight)
                 {
-                    _cutCommands.CopyTexture(wrist, 0, 0, x0, y0, wBar, hBar, atlasId, 0, 0, x, y);
+                    _cutCommands.CopyTexture(targetId, 0, 0, x0, y0, cutWidth, cutHeight, atlasId, 0, 0, x, y);
                     // UVs map the cut's corners from target pixels to atlas pixels by the copy
                     // offset, then to 0..1. A corner at (300, 40) copied from x0,y0 = (290, 30) to
                     // (0, 0) gives (10, 10) / 1024.
@@ -411,8 +411,8 @@ internal sealed class HudLayer
                     cut.UV2 = (cut.Q2 + offset) / size;
                     cut.UV3 = (cut.Q3 + offset) / size;
                     cut.InAtlas = true;
-                    x += wBar + 2;
-                    rowHeight = Math.Max(rowHeight, hBar);
+                    x += cutWidth + 2;
+                    rowHeight = Math.Max(rowHeight, cutHeight);
                 }
             }
             // Cut is a value type, so the edited copy is written back.
@@ -435,11 +435,11 @@ internal sealed class HudLayer
                 {
                     int cw = Math.Min(BlankWidth, x1 - sx);
                     int ch = Math.Min(BlankHeight, y1 - sy);
-                    _cutCommands.CopyTexture(blank, 0, 0, 0, 0, cw, ch, wrist, 0, 0, sx, sy);
+                    _cutCommands.CopyTexture(blank, 0, 0, 0, 0, cw, ch, targetId, 0, 0, sx, sy);
                 }
         }
         // Leaves the target bound for the HUD overlay draw that follows.
-        _cutCommands.SetRenderTarget(wrist);
+        _cutCommands.SetRenderTarget(targetId);
     }
 
     // A cut tile's clipped pixel range on the target.

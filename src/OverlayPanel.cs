@@ -225,25 +225,24 @@ namespace VRisingVR
         private void PlaceCore(float ox, float oy, float oz, float fx, float fz, float pitchDegrees, float distance, float heightOffset)
         {
             float pitch = pitchDegrees * Mathf.Deg2Rad;
-            // Despite its name, sp holds the cosine and su the sine; sp scales the horizontal
-            // forward and su gives its vertical part.
-            float sp = MathF.Cos(pitch), su = MathF.Sin(pitch);
-            float fy = su;
-            float Px = fx * sp, Pz = fz * sp;
+            // cosPitch scales the horizontal forward and sinPitch gives its vertical part.
+            float cosPitch = MathF.Cos(pitch), sinPitch = MathF.Sin(pitch);
+            float fy = sinPitch;
+            float pitchedX = fx * cosPitch, pitchedZ = fz * cosPitch;
 
             // Only the horizontal centre is stored, because FollowGaze measures gaze direction and
             // distance on the floor plane.
-            _x = ox + Px * distance;
-            _z = oz + Pz * distance;
+            _x = ox + pitchedX * distance;
+            _z = oz + pitchedZ * distance;
             float cy = oy + fy * distance + heightOffset;
 
             HmdMatrix34_t t = new HmdMatrix34_t();
-            // Columns are right (-fz, 0, fx), up (-su*fx, cos, -su*fz) and the negated pitched
-            // forward, so the quad's +Z faces back toward the origin. With pitch 0 and forward
-            // (0,-1) the right axis is (1,0,0) and the normal is (0,0,1).
-            t.m0 = -fz;  t.m1 = -su * fx; t.m2 = -Px;  t.m3 = _x;
-            t.m4 =  0f;  t.m5 =  sp;      t.m6 = -fy;  t.m7 = cy;
-            t.m8 =  fx;  t.m9 = -su * fz; t.m10 = -Pz; t.m11 = _z;
+            // Columns are right (-fz, 0, fx), up (-sinPitch*fx, cosPitch, -sinPitch*fz) and the
+            // negated pitched forward, so the quad's +Z faces back toward the origin. With pitch 0
+            // and forward (0,-1) the right axis is (1,0,0) and the normal is (0,0,1).
+            t.m0 = -fz;  t.m1 = -sinPitch * fx; t.m2 = -pitchedX;  t.m3 = _x;
+            t.m4 =  0f;  t.m5 =  cosPitch;      t.m6 = -fy;        t.m7 = cy;
+            t.m8 =  fx;  t.m9 = -sinPitch * fz; t.m10 = -pitchedZ; t.m11 = _z;
 
             Check(OpenVR.Overlay.SetOverlayTransformAbsolute(_overlay, ETrackingUniverseOrigin.TrackingUniverseStanding, ref t),
                   "SetOverlayTransformAbsolute");

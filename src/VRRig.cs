@@ -210,8 +210,8 @@ namespace VRisingVR
                 if (camera == _eyes[0]) _eyesDoneMask |= 1;
                 else if (camera == _eyes[1]) _eyesDoneMask |= 2;
                 else return;
-                // Submission waits until both eyes have rendered this frame. Bit 1 is the left eye
-                // and bit 2 is the right, so 3 means both.
+                // Submission waits until both eyes have rendered this frame. Bit 0 (1) is the left
+                // eye and bit 1 (2) is the right, so 3 means both.
                 if (_eyesDoneMask != 3) return;
 
                 DrawEyeOverlays(context, true);
@@ -1250,18 +1250,18 @@ namespace VRisingVR
             if (OpenVR.Compositor != null)
                 haveTiming = OpenVR.Compositor.GetFrameTiming(ref timing, 0);
 
-            var (paired, stale, notRequested) = SubmitBridge.TakePairingStats();
+            var (paired, stale, other) = SubmitBridge.TakePairingStats();
             int errs = SubmitBridge.TakeSubmitErrorCount();
-            string server = _gameHud.TakeStats();
+            string hudStats = _gameHud.TakeStats();
             string deskStats = _desk.TakeStats();
             Plugin.Logger.LogInfo(
                 $"Perf: game {_statsFrames / _statsTimer:F0} fps" +
                 $" | SteamVR presents={now.m_nNumFramePresents - _lastStats.m_nNumFramePresents} dropped={now.m_nNumDroppedFrames - _lastStats.m_nNumDroppedFrames} reprojected={now.m_nNumReprojectedFrames - _lastStats.m_nNumReprojectedFrames} timedOut={now.m_nNumTimedOut - _lastStats.m_nNumTimedOut}" +
                 (errs > 0 ? $" SUBMIT ERRORS={errs}" : "") +
                 (haveTiming ? $" | last frame: interval={timing.m_flClientFrameIntervalMs:F1}ms gpu={timing.m_flTotalRenderGpuMs:F1}ms" : "") +
-                $" | poses paired={paired} stale={stale} other={notRequested} syncs={_poseFlushes}" +
+                $" | poses paired={paired} stale={stale} other={other} syncs={_poseFlushes}" +
                 $" ({(_poseFromCompositor ? "compositor" : "predicted")})" +
-                (server != null ? " | " + server : "") +
+                (hudStats != null ? " | " + hudStats : "") +
                 (deskStats != null ? " | " + deskStats : ""));
 
             _poseFlushes = 0;
@@ -1388,9 +1388,9 @@ namespace VRisingVR
             if (!_haveRecenterPose) return anchor;
 
             // The recenter position in raw tracking axes (z flipped back).
-            Vector3 recenterUnity = new Vector3(_recenterPos.x, _recenterPos.y, -_recenterPos.z);
+            Vector3 recenterTracking = new Vector3(_recenterPos.x, _recenterPos.y, -_recenterPos.z);
             anchor.Valid = true;
-            anchor.Origin = recenterUnity;
+            anchor.Origin = recenterTracking;
 
             bool haveRig = GameCamera.TryRead(out GameCameraState rig);
 
@@ -1411,7 +1411,7 @@ namespace VRisingVR
             // Feet-anchored HUD: the panel toward the character's feet, tilted by the pitch offset.
             if (Settings.HudAnchorMode.Value == HudAnchorMode.Feet && haveRig)
             {
-                Vector3 dir = WorldToTracking(anchorPos, anchorRot, rig.Feet) - recenterUnity;
+                Vector3 dir = WorldToTracking(anchorPos, anchorRot, rig.Feet) - recenterTracking;
                 float len = dir.magnitude;
                 // A feet direction shorter than 5 cm can't be normalised reliably, so the
                 // flat-forward fallback below is used instead.
@@ -1460,10 +1460,10 @@ namespace VRisingVR
                        * Screen.height / Screen.width
                        / Mathf.Max(panel, 0.05f);
             // How far down the panel's lower edge reaches per unit of distance, scaled by the stereo strength.
-            float stereo = Mathf.Max(1f, Settings.StereoStrength.Value)
-                         * (verticalC + edge * horizontalC);
-            if (hFeet > 0f && stereo > 1e-4f)
-                panel = Mathf.Min(panel, Settings.HudGroundMargin.Value * hFeet / stereo);
+            float edgeDrop = Mathf.Max(1f, Settings.StereoStrength.Value)
+                           * (verticalC + edge * horizontalC);
+            if (hFeet > 0f && edgeDrop > 1e-4f)
+                panel = Mathf.Min(panel, Settings.HudGroundMargin.Value * hFeet / edgeDrop);
             return Mathf.Clamp(panel, 0.2f, 10f);
         }
 
@@ -1490,9 +1490,9 @@ namespace VRisingVR
         private Vector3 WorldToTracking(Vector3 cameraPos, Quaternion cameraRot, Vector3 world)
         {
             GetRig(cameraPos, cameraRot, out var rigOrigin, out var rigRot, out float scale);
-            Vector3 headEye = Quaternion.Inverse(rigRot) * (world - rigOrigin) / scale; // rig space, in tracking meters
-            Vector3 headHost = _recenterPos + Quaternion.Inverse(_recenterYawInv) * headEye;
-            return new Vector3(headHost.x, headHost.y, -headHost.z); // back to raw tracking axes
+            Vector3 rigSpace = Quaternion.Inverse(rigRot) * (world - rigOrigin) / scale; // in tracking meters
+            Vector3 trackingPos = _recenterPos + Quaternion.Inverse(_recenterYawInv) * rigSpace;
+            return new Vector3(trackingPos.x, trackingPos.y, -trackingPos.z); // back to raw tracking axes
         }
 
         // Ground reticle and the screen/HUD cursor, decided once per frame.

@@ -416,7 +416,7 @@ internal sealed class VrSettingsPanel
         var vk = Hotkeys.ToVirtualKey(binding);
         foreach (var other in _keyRows)
             if (other != row && Hotkeys.Uses(other.Entry.Value, vk)) return other.ShortName;
-        var sharing = new[]
+        var modKeys = new[]
         {
             (Settings.SettingsKey, "settings panel"),
             (Settings.ToggleKey, "VR on/off"),
@@ -428,7 +428,7 @@ internal sealed class VrSettingsPanel
             (Settings.ScaleUpKey, "world scale"),
         };
         // Both world scale keys share one name, so either clash gives the same message.
-        foreach (var (entry, shortName) in sharing)
+        foreach (var (entry, shortName) in modKeys)
             if (Hotkeys.ToVirtualKey(entry.Value) == vk) return $"mod's {shortName} key";
         return null;
     }

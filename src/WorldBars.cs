@@ -21,7 +21,7 @@ internal sealed class WorldBars
 
     private readonly QuadMesh _plain = new QuadMesh("VRisingVR_WorldBars", MaxBars * QuadsPerBar);
     private readonly QuadMesh _textured = new QuadMesh("VRisingVR_WorldBarsTextured", MaxBars * CutsPerBar);
-    private readonly List<(float, int)> _order = new List<(float, int)>();
+    private readonly List<(float DistanceSq, int Index)> _order = new List<(float DistanceSq, int Index)>();
 
     private Material _plainMaterial;
     private Material _texturedMaterial;
@@ -71,11 +71,11 @@ internal sealed class WorldBars
                 _order.Add((Vec3.DistanceSquared(bars[i].Anchor, eye), i));
             }
         }
-        _order.Sort((a, b) => b.Item1.CompareTo(a.Item1));
+        _order.Sort((a, b) => b.DistanceSq.CompareTo(a.DistanceSq));
 
-        foreach ((float, int) entry in _order)
+        foreach (var entry in _order)
         {
-            GameHud.Bar bar = bars[entry.Item2];
+            GameHud.Bar bar = bars[entry.Index];
             Vec3 toBar = bar.Anchor - eye;
             float distance = toBar.Length();
             if (distance < 0.001f)
@@ -103,7 +103,7 @@ internal sealed class WorldBars
             // This lifts the bar so its bottom edge sits BarLiftMeters above the anchor.
             Vec3 centre = bar.Anchor + Vec3.UnitY * (Settings.BarLiftMeters.Value * scale + 0.5f * height);
 
-            bool copied = haveAtlas && BarsCopied(hud, in bar);
+            bool copied = haveAtlas && CoresCopied(hud, in bar);
 
             if (haveAtlas)
             {
@@ -209,7 +209,7 @@ internal sealed class WorldBars
     }
 
     // True when every core cut of the bar could be copied from the atlas.
-    private static bool BarsCopied(GameHud hud, in GameHud.Bar bar)
+    private static bool CoresCopied(GameHud hud, in GameHud.Bar bar)
     {
         for (int i = bar.FirstCut, end = Math.Min(bar.FirstCut + bar.CutCount, hud.Cuts.Count); i < end; i++)
         {
