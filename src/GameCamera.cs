@@ -114,9 +114,8 @@ internal static class GameCamera
             state.Zoom = cs.Current.Zoom;
             state.PitchRad = cs.Current.Pitch;
             state.YawRad = cs.Yaw;
-            // The physical rig position, so the publisher can construct the same frustum
-            // (pivot minus arm times basis forward) instead of shipping the pivot under
-            // both names and judging one by the other.
+            // The camera entity's own position; VRRig anchors the HUD on it when the Unity camera
+            // is only shaken away from it.
             if (em.HasComponent(camera, _translationType))
             {
                 state.CameraPos = ToVector(Read<Translation>(em, camera, _translationType).Value);

@@ -53,8 +53,8 @@ internal sealed class HudLayer
     private float _placedDistance;
     private Vector3 _placedOrigin;
 
-    // One log per struck callback service: the catch logs an Exception's string form, which walks the
-    // managed stack trace and allocates -- per frame, on an error that never stops.
+    // Only the first render-callback failure is logged: the catch logs an Exception's string form,
+    // which walks the managed stack trace and allocates -- per frame, on an error that never stops.
     private bool _callbackErrorLogged;
 
     private OverheadHudMode _overheadMode = OverheadHudMode.Keep;
